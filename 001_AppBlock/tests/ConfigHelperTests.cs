@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using AppBlocks;
 using Xunit;
 
@@ -21,6 +23,22 @@ namespace AppBlock.Tests
         {
             Assert.Throws<FormatException>(() => ConfigHelper.GetAppSetting<int>("Name"));
             Assert.Throws<FormatException>(() => ConfigHelper.GetAppSetting("Name", 7));
+        }
+
+        [Fact]
+        public void GetAppSetting_ParsesInTheInvariantCulture()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                Thread.CurrentThread.CurrentCulture = new CultureInfo("es-ES");
+                Assert.Equal(1.5, ConfigHelper.GetAppSetting<double>("Ratio"));
+                Assert.Equal(1.5, ConfigHelper.GetAppSetting("Ratio", 0.0));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
