@@ -40,8 +40,6 @@ namespace AppBlock.Config
             // ConfigurationManager.
             CustomSections = new Dictionary<string, ConfigurationSection>();
             if (environment == null) environment = Environment.MachineName;
-            // The returned dictionary is never filled; merged values are read through
-            // ConfigurationManager instead.
             var appSettingsCol = new Dictionary<string, string>();
             string parents;
             // Each pass goes one folder further up, so parentLevel 2 reads ..\ and then ..\..\;
@@ -153,9 +151,12 @@ namespace AppBlock.Config
                         ConfigurationManager.AppSettings.Set(s.Key, s.Value);
                     else
                     {
-                        if (hasPreference)
-                            ConfigurationManager.AppSettings[s.Key] = s.Value;
+                        if (!hasPreference)
+                            continue;
+                        ConfigurationManager.AppSettings[s.Key] = s.Value;
                     }
+                    // Each key the file adds or overrides is handed back to the caller.
+                    values[s.Key] = s.Value;
                 }
                 // Both connection string collections are frozen once loaded, so new entries can
                 // only be added after the private bReadOnly flag on the collection is cleared
