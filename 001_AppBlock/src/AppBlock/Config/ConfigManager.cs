@@ -134,12 +134,12 @@ namespace AppBlock.Config
                         defaultSections.Add((string)sectionKey);
                 }
            
-                foreach (ConfigurationSection sections in config.Sections)
+                foreach (ConfigurationSection section in config.Sections)
                 {
                     // The first file that declares a section name keeps it, since later files are
                     // skipped on duplicates, and sections typed IgnoreSection are left out.
-                    if (!CustomSections.ContainsKey(sections.SectionInformation.Name) && !sections.SectionInformation.Type.Contains("System.Configuration.IgnoreSection"))
-                        CustomSections.Add(sections.SectionInformation.Name, sections);
+                    if (!CustomSections.ContainsKey(section.SectionInformation.Name) && !section.SectionInformation.Type.Contains("System.Configuration.IgnoreSection"))
+                        CustomSections.Add(section.SectionInformation.Name, section);
                 }
                 
                 foreach (KeyValueConfigurationElement s in config.AppSettings.Settings)
