@@ -162,12 +162,12 @@ namespace AppBlock.Config
                 // only be added after the private bReadOnly flag on the collection is cleared
                 // through reflection; renaming that private field makes GetField return null and
                 // SetValue throw.
-                var readOnly = typeof(ConfigurationElementCollection).GetField("bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                var collectionReadOnly = typeof(ConfigurationElementCollection).GetField("bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
                 foreach (ConnectionStringSettings connStr in config.ConnectionStrings.ConnectionStrings)
                 {
                     if (ConfigurationManager.ConnectionStrings[connStr.Name] == null)
                     {
-                        readOnly.SetValue(ConfigurationManager.ConnectionStrings, false);
+                        collectionReadOnly.SetValue(ConfigurationManager.ConnectionStrings, false);
                         ConfigurationManager.ConnectionStrings.Add(connStr);
                     }
                     else
@@ -178,8 +178,8 @@ namespace AppBlock.Config
                             // Each existing ConnectionStringSettings has its own read-only flag,
                             // separate from the collection's, so it must be cleared before its
                             // provider and string can be overwritten.
-                            var readOnly2 = typeof(ConfigurationElement).GetField("_bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-                            readOnly2.SetValue(actualConn, false);
+                            var elementReadOnly = typeof(ConfigurationElement).GetField("_bReadOnly", BindingFlags.Instance | BindingFlags.NonPublic);
+                            elementReadOnly.SetValue(actualConn, false);
                             actualConn.ProviderName = connStr.ProviderName;
                             actualConn.ConnectionString = connStr.ConnectionString;
                         }
