@@ -41,12 +41,11 @@ namespace AppBlock.Config
             CustomSections = new Dictionary<string, ConfigurationSection>();
             if (environment == null) environment = Environment.MachineName;
             var appSettingsCol = new Dictionary<string, string>();
-            string parents;
             // Each pass goes one folder further up, so parentLevel 2 reads ..\ and then ..\..\;
             // the first missing folder stops the walk.
             if (parentLevel > 0)
             {
-                parents = string.Empty;
+                var parents = string.Empty;
                 while (parentLevel > 0)
                 {
                     parents += @"..\";
