@@ -24,7 +24,7 @@ namespace AppBlocks
                 // Convert.ChangeType parses in the invariant culture, so "1.5" reads the same
                 // whatever the current culture; a value it cannot convert throws here rather than
                 // returning default(T).
-                var resultObj = Convert.ChangeType(ConfigurationManager.AppSettings[name].ToString(CultureInfo.InvariantCulture), typeof (T), CultureInfo.InvariantCulture);
+                var resultObj = Convert.ChangeType(ConfigurationManager.AppSettings[name], typeof (T), CultureInfo.InvariantCulture);
                 // The type check only matters for nullable or other types ChangeType maps to a
                 // different runtime type; for those it falls back to default.
                 if (resultObj.GetType() == typeof (T))
@@ -69,7 +69,7 @@ namespace AppBlocks
             }
             else
             {
-                var resultObj = Convert.ChangeType(ConfigurationManager.AppSettings[name].ToString(CultureInfo.InvariantCulture), typeof(T), CultureInfo.InvariantCulture);
+                var resultObj = Convert.ChangeType(ConfigurationManager.AppSettings[name], typeof(T), CultureInfo.InvariantCulture);
                 if (resultObj.GetType() == typeof(T))
                 {
                     return (T)resultObj;
