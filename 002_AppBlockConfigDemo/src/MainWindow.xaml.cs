@@ -32,17 +32,17 @@ namespace AppBlock.Config.Demo
         {
             // Blanking hides the previous profile's keys, because the listing below skips empty
             // values.
-            foreach (var ar in oldValues)
-              ConfigurationManager.AppSettings[ar.Key] = "";
+            foreach (var setting in oldValues)
+              ConfigurationManager.AppSettings[setting.Key] = "";
             // Clean textBox log
             TxLog.Text = "";
             // Reload config data
-            foreach (var ar in ConfigManager.LoadConfigurations(1, CbConfigs.SelectedValue.ToString()))
+            foreach (var setting in ConfigManager.LoadConfigurations(1, CbConfigs.SelectedValue.ToString()))
             {
-              if (!oldValues.ContainsKey(ar.Key))
-                  oldValues.Add(ar.Key, ar.Value);
+              if (!oldValues.ContainsKey(setting.Key))
+                  oldValues.Add(setting.Key, setting.Value);
               else
-                  oldValues[ar.Key] = "";
+                  oldValues[setting.Key] = "";
             }
             // The empty item is the default profile added in MainWindow_Loaded.
             if (CbConfigs.SelectedValue.ToString() == "")
